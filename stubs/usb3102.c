@@ -17,6 +17,7 @@ typedef uint32_t U32;
 #define INVALID ((void *)(intptr_t)-1)
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
+#define ERROR_TIMEOUT 1460
 #define ERROR_DEVICE_NOT_CONNECTED 1167
 #define ERROR_NO_READABLE_SEGMENTS 0xE000E001u
 #define ERROR_SAMPLE_TASK_FAIL 0xE000E002u
@@ -142,6 +143,12 @@ typedef struct {
     int32_t nMaxCode, nMinCode;
     U32 nReserved1[4];
 } VOLT_RANGE_INFO; /* the AI and AO range infos share this layout */
+typedef struct { double fMaxRate, fMinRate, fTimerBase; U32 nDivideMode, nRateType, nReserved[2]; } SAMP_RATE_INFO;
+typedef struct {
+    U32 bTaskDone, bTriggered, nTaskState, nAvailSampsPerChan, nMaxAvailSampsPerChan, nBufSampsPerChan;
+    uint64_t nSampsPerChanAcquired;
+    U32 nOverflowCnt[2], nInitTaskCnt, nReleaseTaskCnt, nStartTaskCnt, nStopTaskCnt, nTransRate, nReserved[5];
+} TASK_STATUS; /* AI and AO status; AO counts underflows where AI counts overflows */
 
 /* ---- the device ---- */
 typedef struct {
@@ -149,12 +156,26 @@ typedef struct {
     AI_PARAM p;
     double t0, tend;   /* trigger time (< 0: none yet) and stop time */
     uint64_t read;     /* samples per channel already read */
+    U32 overflows, maxAvail;
 } AITask;
 typedef struct {
+    U32 phys, userPID, power5V, aiCaled, aoCaled;
+    U32 aiCnt[4]; /* AI tasks inited, released, started, stopped */
+    AI_PARAM aiSaved;
     AITask ai;
 } Device;
 static Device devs[MAX_DEVICES];
 static int ndevs = -1;
+
+static void ai_defaults(AI_PARAM *p)
+{
+    memset(p, 0, sizeof *p);
+    p->nSampChanCount = 1;
+    for (U32 i = 0; i < AI_CHANNELS; i++) p->CHParam[i].nChannel = i;
+    p->nSampleMode = CONTINUOUS;
+    p->nSampsPerChan = 1024;
+    p->fSampleRate = 10;
+}
 
 static int device_count(void)
 {
@@ -163,6 +184,11 @@ static int device_count(void)
         ndevs = s ? atoi(s) : 1;
         if (ndevs < 0) ndevs = 0;
         if (ndevs > MAX_DEVICES) ndevs = MAX_DEVICES;
+        for (int i = 0; i < ndevs; i++) {
+            devs[i].phys = i;
+            devs[i].power5V = 1;
+            ai_defaults(&devs[i].aiSaved);
+        }
     }
     return ndevs;
 }
@@ -176,17 +202,77 @@ static Device *device(const char *call, void *h)
 }
 #define DEVICE(h) Device *d = device(__func__, h); if (!d) return 0
 
+U32 USB3102_DEV_GetCount(void) { return device_count(); }
+
+BOOL USB3102_DEV_Find(BOOL *bLgcIdxList, BOOL *bPhysIdxList, BOOL *bUsedList, U32 nDemandCnt, U32 *pFoundCnt)
+{
+    *pFoundCnt = (U32)device_count() < nDemandCnt ? (U32)device_count() : nDemandCnt;
+    return 1;
+}
+
 void *USB3102_DEV_Create(U32 nDeviceIdx, BOOL bUsePhysIdx)
 {
-    if (nDeviceIdx < (U32)device_count()) return &devs[nDeviceIdx];
+    for (int i = 0; i < device_count(); i++)
+        if ((bUsePhysIdx ? devs[i].phys : (U32)i) == nDeviceIdx) return &devs[i];
     FAIL(ERROR_DEVICE_NOT_CONNECTED, "no device at that index");
     return INVALID;
+}
+
+BOOL USB3102_DEV_ConfigDialog(U32 nDeviceIdx)
+{
+    return nDeviceIdx < (U32)device_count() ? 1 : FAIL(ERROR_DEVICE_NOT_CONNECTED, "no device at that index");
 }
 
 BOOL USB3102_DEV_Release(void *h)
 {
     DEVICE(h);
     return 1;
+}
+
+BOOL USB3102_DEV_GetCurrentIdx(void *h, U32 *pLgcIdx, U32 *pPhysIdx)
+{
+    DEVICE(h);
+    *pLgcIdx = (U32)(d - devs);
+    *pPhysIdx = d->phys;
+    return 1;
+}
+
+/* The stand-in's own identity: a high-speed (480 Mbit/s) bus-powered device, versions 1.0.0. */
+BOOL USB3102_DEV_GetSpeed(void *h, U32 *pSpeed) { DEVICE(h); *pSpeed = 480; return 1; }
+BOOL USB3102_DEV_GetPowerMode(void *h, U32 *pPowerMode) { DEVICE(h); *pPowerMode = 0; return 1; }
+BOOL USB3102_DEV_GetSerialNum(void *h, U32 *pSerialNum) { DEVICE(h); *pSerialNum = 0x31020001u + (U32)(d - devs); return 1; }
+BOOL USB3102_DEV_GetVersion(void *h, U32 *pDllVer, U32 *pDriverVer, U32 *pFirmwareVer)
+{
+    DEVICE(h);
+    *pDllVer = *pDriverVer = *pFirmwareVer = 0x01000000u;
+    return 1;
+}
+BOOL USB3102_DEV_GetPhysIdx(void *h, U32 *pPhysIdx) { DEVICE(h); *pPhysIdx = d->phys; return 1; }
+BOOL USB3102_DEV_SetPhysIdx(void *h, U32 nPhysIdx) { DEVICE(h); d->phys = nPhysIdx; return 1; }
+BOOL USB3102_DEV_GetUserPID(void *h, U32 *pUserPID) { DEVICE(h); *pUserPID = d->userPID; return 1; }
+BOOL USB3102_DEV_SetUserPID(void *h, U32 nUserPID) { DEVICE(h); d->userPID = nUserPID; return 1; }
+BOOL USB3102_DEV_SetPower5VState(void *h, BOOL bEnable) { DEVICE(h); d->power5V = !!bEnable; return 1; }
+BOOL USB3102_DEV_GetPower5VState(void *h, BOOL *pEnable, BOOL *pOverload)
+{
+    DEVICE(h);
+    *pEnable = d->power5V;
+    *pOverload = 0;
+    return 1;
+}
+
+/* ---- what each subsystem reports of itself ---- */
+static void main_info(U32 *info, U32 nChannels, U32 nRanges, U32 nDepth)
+{
+    U32 values[14] = { nChannels, nRanges, 1, 1, 1, nDepth, 16, 65536, 16, 65536 };
+    memcpy(info, values, sizeof values);
+}
+
+static void rate_info(SAMP_RATE_INFO *r, double fMax, double fMin)
+{
+    memset(r, 0, sizeof *r);
+    r->fMaxRate = fMax;
+    r->fMinRate = fMin;
+    r->fTimerBase = 100000; /* kHz */
 }
 
 /* ---- volt ranges and codes: 16 bits over +/- the range ---- */
@@ -221,6 +307,13 @@ static BOOL bin_to_volt(VOLT_RANGE_INFO *r, double *volt, const int16_t *bin, U3
     return 1;
 }
 
+static BOOL volt_to_bin(VOLT_RANGE_INFO *r, int16_t *bin, const double *volt, U32 n, U32 *done)
+{
+    for (U32 i = 0; i < n; i++) bin[i] = to_code(r, volt[i]);
+    *done = n;
+    return 1;
+}
+
 /* ---- analog input ---- */
 static BOOL ai_verify(const char *call, const AI_PARAM *p)
 {
@@ -251,9 +344,15 @@ static uint64_t ai_acquired(const AITask *t, double tm)
 static uint64_t ai_avail(AITask *t)
 {
     uint64_t n = ai_acquired(t, now());
-    if (t->p.nSampleMode == CONTINUOUS && n - t->read > AI_BUF_SAMPS) t->read = n - AI_BUF_SAMPS;
+    if (t->p.nSampleMode == CONTINUOUS && n - t->read > AI_BUF_SAMPS) {
+        t->read = n - AI_BUF_SAMPS;
+        t->overflows++;
+    }
+    if (n - t->read > t->maxAvail) t->maxAvail = (U32)(n - t->read);
     return n - t->read;
 }
+
+static BOOL ai_done(const AITask *t) { return t->p.nSampleMode == FINITE && ai_acquired(t, now()) == t->p.nSampsPerChan; }
 
 static BOOL ai_ready(void *t) { return ai_avail(t) > 0; }
 
@@ -278,9 +377,7 @@ static BOOL ai_read(const char *call, void *h, int16_t *bin, double *volt, U32 n
     if (!d) return 0;
     if (!t->inited) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "no AI task");
     if (t->p.nSampleMode != ONE_DEMAND) {
-        while (ai_avail(t) < n && now() < end &&
-               !(t->p.nSampleMode == FINITE && ai_acquired(t, now()) == t->p.nSampsPerChan))
-            sleep_s(0.001);
+        while (ai_avail(t) < n && now() < end && !ai_done(t)) sleep_s(0.001);
         if (ai_avail(t) < n) got = (U32)ai_avail(t);
     }
     for (U32 c = 0; c < t->p.nSampChanCount; c++) {
@@ -304,6 +401,14 @@ BOOL USB3102_AI_VerifyParam(void *h, AI_PARAM *p)
     return ai_verify(__func__, p);
 }
 
+BOOL USB3102_AI_ResetParam(void *h, AI_PARAM *p) { DEVICE(h); ai_defaults(p); return 1; }
+BOOL USB3102_AI_SaveParam(void *h, AI_PARAM *p) { DEVICE(h); d->aiSaved = *p; return 1; }
+BOOL USB3102_AI_LoadParam(void *h, AI_PARAM *p) { DEVICE(h); *p = d->aiSaved; return 1; }
+BOOL USB3102_AI_GetMainInfo(void *h, U32 *pInfo) { DEVICE(h); main_info(pInfo, AI_CHANNELS, 4, AI_BUF_SAMPS); return 1; }
+BOOL USB3102_AI_GetRateInfo(void *h, SAMP_RATE_INFO *r) { DEVICE(h); rate_info(r, AI_MAX_RATE, AI_MIN_RATE); return 1; }
+BOOL USB3102_AI_IsCaled(void *h, BOOL *pCaled) { DEVICE(h); *pCaled = d->aiCaled; return 1; }
+BOOL USB3102_AI_SelfCal(void *h) { DEVICE(h); d->aiCaled = 1; return 1; }
+
 BOOL USB3102_AI_GetVoltRangeInfo(void *h, U32 nChannel, U32 nSampleRange, VOLT_RANGE_INFO *r)
 {
     DEVICE(h);
@@ -317,6 +422,7 @@ BOOL USB3102_AI_InitTask(void *h, AI_PARAM *p, void *hEvent)
     DEVICE(h);
     if (!ai_verify(__func__, p)) return 0;
     memset(&d->ai, 0, sizeof d->ai);
+    d->aiCnt[0]++;
     d->ai.inited = 1;
     d->ai.p = *p;
     bind_event(hEvent, ai_ready, &d->ai);
@@ -328,6 +434,7 @@ BOOL USB3102_AI_StartTask(void *h)
     DEVICE(h);
     AITask *t = &d->ai;
     if (!t->inited) return FAIL(ERROR_SAMPLE_TASK_FAIL, "no AI task");
+    d->aiCnt[2]++;
     t->started = 1;
     t->read = 0;
     t->tend = INFINITY;
@@ -345,6 +452,36 @@ BOOL USB3102_AI_SendSoftTrig(void *h)
     return 1;
 }
 
+BOOL USB3102_AI_GetStatus(void *h, TASK_STATUS *s)
+{
+    DEVICE(h);
+    AITask *t = &d->ai;
+    memset(s, 0, sizeof *s);
+    s->nAvailSampsPerChan = (U32)ai_avail(t);
+    s->bTaskDone = ai_done(t);
+    s->bTriggered = t->started && t->t0 >= 0;
+    s->nTaskState = t->started && t->tend == INFINITY;
+    s->nMaxAvailSampsPerChan = t->maxAvail;
+    s->nBufSampsPerChan = t->p.nSampleMode == FINITE ? t->p.nSampsPerChan : AI_BUF_SAMPS;
+    s->nSampsPerChanAcquired = ai_acquired(t, now());
+    s->nOverflowCnt[1] = t->overflows;
+    memcpy(&s->nInitTaskCnt, d->aiCnt, sizeof d->aiCnt);
+    return 1;
+}
+
+BOOL USB3102_AI_WaitUntilTaskDone(void *h, double fTimeout)
+{
+    DEVICE(h);
+    double end = now() + fTimeout;
+    while (!ai_done(&d->ai) && now() < end) sleep_s(0.001);
+    return ai_done(&d->ai) ? 1 : FAIL(ERROR_TIMEOUT, "the AI task is not done");
+}
+
+BOOL USB3102_AI_ReadAnalog(void *h, double *volt, U32 n, U32 *pRead, U32 *pAvail, double fTimeout)
+{
+    return ai_read(__func__, h, NULL, volt, n, pRead, pAvail, fTimeout);
+}
+
 BOOL USB3102_AI_ReadBinary(void *h, int16_t *bin, U32 n, U32 *pRead, U32 *pAvail, double fTimeout)
 {
     return ai_read(__func__, h, bin, NULL, n, pRead, pAvail, fTimeout);
@@ -354,6 +491,7 @@ BOOL USB3102_AI_StopTask(void *h)
 {
     DEVICE(h);
     if (!d->ai.started) return FAIL(ERROR_SAMPLE_TASK_FAIL, "the AI task is not started");
+    d->aiCnt[3]++;
     d->ai.tend = now();
     return 1;
 }
@@ -362,6 +500,7 @@ BOOL USB3102_AI_ReleaseTask(void *h)
 {
     DEVICE(h);
     if (!d->ai.inited) return FAIL(ERROR_SAMPLE_TASK_FAIL, "no AI task");
+    d->aiCnt[1]++;
     memset(&d->ai, 0, sizeof d->ai);
     return 1;
 }
@@ -369,4 +508,9 @@ BOOL USB3102_AI_ReleaseTask(void *h)
 BOOL USB3102_AI_ScaleBinToVolt(VOLT_RANGE_INFO *r, void *pGainInfo, double *volt, int16_t *bin, U32 n, U32 *done)
 {
     return bin_to_volt(r, volt, bin, n, done);
+}
+
+BOOL USB3102_AI_ScaleVoltToBin(VOLT_RANGE_INFO *r, void *pGainInfo, int16_t *bin, double *volt, U32 n, U32 *done)
+{
+    return volt_to_bin(r, bin, volt, n, done);
 }
