@@ -25,8 +25,10 @@ typedef uint32_t U32;
 #define MAX_DEVICES 16
 #define AI_CHANNELS 16
 #define AI_BUF_SAMPS 65536 /* continuous AI buffer, samples per channel */
-#define AI_MIN_RATE 0.001  /* kHz */
-#define AI_MAX_RATE 500.0
+#define MIN_RATE 0.001 /* kHz, AI and AO */
+#define MAX_RATE 500.0
+#define AO_CHANNELS 2
+#define AO_BUF_SAMPS 16384 /* AO buffer, samples per channel */
 enum { ONE_DEMAND = 0, ONE_HWTIMED = 1, FINITE = 2, CONTINUOUS = 3 };
 
 /* ---- errors, time, settings ---- */
@@ -143,6 +145,16 @@ typedef struct {
     int32_t nMaxCode, nMinCode;
     U32 nReserved1[4];
 } VOLT_RANGE_INFO; /* the AI and AO range infos share this layout */
+typedef struct { U32 bChannelEn, nSampleRange, nReserved[4]; } AO_CH_PARAM;
+typedef struct {
+    AO_CH_PARAM CHParam[AO_CHANNELS];
+    U32 nSampleMode, nSampsPerChan;
+    double fSampleRate;
+    U32 nClockSource, bClockOutput, bRegenModeEn, nReserved0, bDTriggerEn, nDTriggerDir, nTriggerSens, nDelaySamps,
+        nReserved[6];
+} AO_PARAM;
+typedef struct { U32 nPulseDir, bInitReset, bFullReset, nReserved[3]; } CTR_PARAM;
+typedef struct { uint8_t bOutputEn[8]; U32 nReserved[3]; } DIO_PARAM;
 typedef struct { double fMaxRate, fMinRate, fTimerBase; U32 nDivideMode, nRateType, nReserved[2]; } SAMP_RATE_INFO;
 typedef struct {
     U32 bTaskDone, bTriggered, nTaskState, nAvailSampsPerChan, nMaxAvailSampsPerChan, nBufSampsPerChan;
@@ -152,17 +164,33 @@ typedef struct {
 
 /* ---- the device ---- */
 typedef struct {
-    BOOL inited, started;
+    BOOL inited, started, waitTrig, noClock;
+    U32 mode, cnt[4];      /* cnt: tasks inited, released, started, stopped, kept across tasks */
+    double rate, t0, tend; /* kHz; trigger time (< 0: none yet); stop time */
+} Task;
+typedef struct {
+    Task k;
     AI_PARAM p;
-    double t0, tend;   /* trigger time (< 0: none yet) and stop time */
-    uint64_t read;     /* samples per channel already read */
+    uint64_t read; /* samples per channel already read */
     U32 overflows, maxAvail;
 } AITask;
 typedef struct {
+    Task k;
+    AO_PARAM p;
+    int16_t buf[AO_CHANNELS][AO_BUF_SAMPS]; /* by slot: the first enabled channel's, then the second's */
+    uint64_t written, underflowAt;
+    U32 underflows;
+} AOTask;
+typedef struct { BOOL inited, running; U32 dir, count; } Counter;
+typedef struct {
     U32 phys, userPID, power5V, aiCaled, aoCaled;
-    U32 aiCnt[4]; /* AI tasks inited, released, started, stopped */
     AI_PARAM aiSaved;
+    AO_PARAM aoSaved;
     AITask ai;
+    AOTask ao;
+    int16_t aoCode[AO_CHANNELS]; /* the outputs when no buffered task puts them out */
+    U32 dioOut[2], dioDir[2];   /* levels written and output lines, a bit a line */
+    Counter ctr[2];
 } Device;
 static Device devs[MAX_DEVICES];
 static int ndevs = -1;
@@ -173,6 +201,14 @@ static void ai_defaults(AI_PARAM *p)
     p->nSampChanCount = 1;
     for (U32 i = 0; i < AI_CHANNELS; i++) p->CHParam[i].nChannel = i;
     p->nSampleMode = CONTINUOUS;
+    p->nSampsPerChan = 1024;
+    p->fSampleRate = 10;
+}
+
+static void ao_defaults(AO_PARAM *p)
+{
+    memset(p, 0, sizeof *p);
+    p->CHParam[0].bChannelEn = p->CHParam[1].bChannelEn = 1;
     p->nSampsPerChan = 1024;
     p->fSampleRate = 10;
 }
@@ -188,6 +224,7 @@ static int device_count(void)
             devs[i].phys = i;
             devs[i].power5V = 1;
             ai_defaults(&devs[i].aiSaved);
+            ao_defaults(&devs[i].aoSaved);
         }
     }
     return ndevs;
@@ -314,6 +351,266 @@ static BOOL volt_to_bin(VOLT_RANGE_INFO *r, int16_t *bin, const double *volt, U3
     return 1;
 }
 
+/* ---- tasks: a sample clock that runs at the rate from the trigger on ---- */
+static void task_init(Task *t, U32 mode, double rate, BOOL waitTrig, BOOL noClock)
+{
+    t->cnt[0]++;
+    t->inited = 1;
+    t->started = 0;
+    t->mode = mode;
+    t->rate = rate;
+    t->waitTrig = waitTrig;
+    t->noClock = noClock;
+}
+
+static BOOL task_start(const char *call, Task *t)
+{
+    if (!t->inited) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "no task");
+    t->cnt[2]++;
+    t->started = 1;
+    t->tend = INFINITY;
+    /* samples come from the start, or from the soft trigger when a trigger is enabled; CLKIN brings no clock */
+    t->t0 = t->noClock || t->waitTrig ? -1 : now();
+    return 1;
+}
+
+static BOOL task_trig(const char *call, Task *t)
+{
+    if (!t->started) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "the task is not started");
+    if (t->t0 < 0 && !t->noClock) t->t0 = now();
+    return 1;
+}
+
+static BOOL task_stop(const char *call, Task *t)
+{
+    if (!t->started) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "the task is not started");
+    t->cnt[3]++;
+    if (t->tend == INFINITY) t->tend = now();
+    return 1;
+}
+
+static BOOL task_release(const char *call, Task *t)
+{
+    if (!t->inited) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "no task");
+    t->cnt[1]++;
+    t->inited = t->started = 0;
+    return 1;
+}
+
+/* Sample periods from the trigger to the time tm (or to the stop); -1 before the trigger. */
+static int64_t task_elapsed(const Task *t, double tm)
+{
+    if (!t->started || t->t0 < 0) return -1;
+    return (int64_t)(((tm < t->tend ? tm : t->tend) - t->t0) * t->rate * 1000);
+}
+
+static void task_status(const Task *t, TASK_STATUS *s)
+{
+    memset(s, 0, sizeof *s);
+    s->bTriggered = t->started && t->t0 >= 0;
+    s->nTaskState = t->started && t->tend == INFINITY;
+    memcpy(&s->nInitTaskCnt, t->cnt, sizeof t->cnt);
+}
+
+static BOOL wait_done(const char *call, BOOL (*done)(void *), void *t, double fTimeout)
+{
+    double end = now() + fTimeout;
+    while (!done(t) && now() < end) sleep_s(0.001);
+    return done(t) ? 1 : fail_(call, ERROR_TIMEOUT, "the task is not done");
+}
+
+static BOOL rate_ok(const char *call, double fSampleRate)
+{
+    return fSampleRate >= MIN_RATE && fSampleRate <= MAX_RATE ? 1
+           : fail_(call, ERROR_RATE_OVER_RANGE, "fSampleRate outside the rate info");
+}
+
+/* ---- analog output: +/-10 V on 16 bits ---- */
+static double ao_volt(int16_t code)
+{
+    VOLT_RANGE_INFO r;
+    range_info(&r, 0, 10);
+    return to_volt(&r, code);
+}
+
+static BOOL ao_verify(const char *call, const AO_PARAM *p)
+{
+    for (int c = 0; c < AO_CHANNELS; c++)
+        if (p->CHParam[c].bChannelEn > 1 || p->CHParam[c].nSampleRange != 0)
+            return fail_(call, ERROR_INVALID_PARAMETER, "a channel parameter out of range");
+    if ((!p->CHParam[0].bChannelEn && !p->CHParam[1].bChannelEn) || p->nSampleMode > CONTINUOUS ||
+        (p->nSampleMode == FINITE && p->nSampsPerChan == 0) || p->nClockSource > 1 || p->nDTriggerDir > 2)
+        return fail_(call, ERROR_INVALID_PARAMETER, "a parameter out of range");
+    return rate_ok(call, p->fSampleRate);
+}
+
+/* Samples per channel that the task puts out: one or nSampsPerChan when it is finite. */
+static uint64_t ao_count(const AOTask *t)
+{
+    return t->k.mode == ONE_HWTIMED ? 1 : t->k.mode == FINITE ? t->p.nSampsPerChan : UINT64_MAX;
+}
+
+static BOOL ao_done(void *t)
+{
+    AOTask *o = t;
+    return (o->k.mode == ONE_HWTIMED || o->k.mode == FINITE) && task_elapsed(&o->k, now()) >= (int64_t)ao_count(o);
+}
+
+/* The index of the written sample put out at the time tm, -1 when none is; the last one holds. */
+static int64_t ao_step(AOTask *t, double tm)
+{
+    int64_t k = task_elapsed(&t->k, tm);
+    int64_t last = (int64_t)(t->written < ao_count(t) ? t->written : ao_count(t)) - 1;
+    if (t->k.mode == ONE_DEMAND || k < 0 || last < 0) return -1;
+    if (t->k.mode == CONTINUOUS && t->p.bRegenModeEn) return k % t->written;
+    if (k > last && t->k.mode == CONTINUOUS && t->underflowAt != t->written) {
+        t->underflows++;
+        t->underflowAt = t->written;
+    }
+    return k < last ? k : last;
+}
+
+/* Where channel ch stands in the task's channel blocks, -1 when it is not enabled. */
+static int ao_slot(const AOTask *t, U32 ch)
+{
+    return !t->k.inited || !t->p.CHParam[ch].bChannelEn ? -1 : ch == 1 && t->p.CHParam[0].bChannelEn;
+}
+
+static int16_t ao_code(Device *d, U32 ch, double tm)
+{
+    int slot = ao_slot(&d->ao, ch);
+    int64_t k = slot < 0 ? -1 : ao_step(&d->ao, tm);
+    return k < 0 ? d->aoCode[ch] : d->ao.buf[slot][k % AO_BUF_SAMPS];
+}
+
+static void ao_hold(Device *d)
+{
+    for (U32 ch = 0; ch < AO_CHANNELS; ch++) d->aoCode[ch] = ao_code(d, ch, now());
+}
+
+/* Samples per channel that can still be written. */
+static uint64_t ao_room(AOTask *t)
+{
+    uint64_t pending = t->written;
+    if (t->k.mode == CONTINUOUS && !t->p.bRegenModeEn) pending -= ao_step(t, now()) + 1;
+    return AO_BUF_SAMPS - pending;
+}
+
+static BOOL ao_ready(void *t) { return ao_room(t) > 0; }
+
+/* Takes channel blocks: the first n values are the first enabled channel's. On demand they go out at once. */
+static BOOL ao_write(const char *call, void *h, const int16_t *bin, const double *volt, U32 n, U32 *pWritten,
+                     U32 *pAvail, double fTimeout)
+{
+    Device *d = device(call, h);
+    AOTask *t = d ? &d->ao : NULL;
+    double end = now() + fTimeout;
+    U32 put = n;
+    VOLT_RANGE_INFO r;
+    if (!d) return 0;
+    if (!t->k.inited) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "no AO task");
+    range_info(&r, 0, 10);
+    if (t->k.mode != ONE_DEMAND) {
+        while (ao_room(t) < n && now() < end) sleep_s(0.001);
+        if (ao_room(t) < n) put = (U32)ao_room(t);
+    }
+    for (U32 k = 0; k < put; k++)
+        for (U32 ch = 0; ch < AO_CHANNELS; ch++) {
+            int s = ao_slot(t, ch);
+            int16_t code = s < 0 ? 0 : bin ? bin[s * n + k] : to_code(&r, volt[s * n + k]);
+            if (s >= 0 && t->k.mode == ONE_DEMAND) d->aoCode[ch] = code;
+            else if (s >= 0) t->buf[s][(t->written + k) % AO_BUF_SAMPS] = code;
+        }
+    if (t->k.mode != ONE_DEMAND) t->written += put;
+    *pWritten = put;
+    *pAvail = (U32)ao_room(t);
+    return put == n ? 1 : fail_(call, ERROR_TIMEOUT, "no room for all the samples in time");
+}
+
+BOOL USB3102_AO_VerifyParam(void *h, AO_PARAM *p) { DEVICE(h); return ao_verify(__func__, p); }
+BOOL USB3102_AO_ResetParam(void *h, AO_PARAM *p) { DEVICE(h); ao_defaults(p); return 1; }
+BOOL USB3102_AO_SaveParam(void *h, AO_PARAM *p) { DEVICE(h); d->aoSaved = *p; return 1; }
+BOOL USB3102_AO_LoadParam(void *h, AO_PARAM *p) { DEVICE(h); *p = d->aoSaved; return 1; }
+BOOL USB3102_AO_GetMainInfo(void *h, U32 *pInfo) { DEVICE(h); main_info(pInfo, AO_CHANNELS, 1, AO_BUF_SAMPS); return 1; }
+BOOL USB3102_AO_GetRateInfo(void *h, SAMP_RATE_INFO *r) { DEVICE(h); rate_info(r, MAX_RATE, MIN_RATE); return 1; }
+BOOL USB3102_AO_IsCaled(void *h, BOOL *pCaled) { DEVICE(h); *pCaled = d->aoCaled; return 1; }
+BOOL USB3102_AO_SelfCal(void *h) { DEVICE(h); d->aoCaled = 1; return 1; }
+
+BOOL USB3102_AO_GetVoltRangeInfo(void *h, U32 nChannel, U32 nSampleRange, VOLT_RANGE_INFO *r)
+{
+    DEVICE(h);
+    if (nChannel >= AO_CHANNELS || nSampleRange != 0) return FAIL(ERROR_INVALID_PARAMETER, "no such channel or range");
+    range_info(r, 0, 10);
+    return 1;
+}
+
+BOOL USB3102_AO_InitTask(void *h, AO_PARAM *p, void *hEvent)
+{
+    DEVICE(h);
+    if (!ao_verify(__func__, p)) return 0;
+    ao_hold(d);
+    task_init(&d->ao.k, p->nSampleMode, p->fSampleRate, p->bDTriggerEn, p->nClockSource);
+    d->ao.p = *p;
+    d->ao.written = d->ao.underflowAt = d->ao.underflows = 0;
+    bind_event(hEvent, ao_ready, &d->ao);
+    return 1;
+}
+
+BOOL USB3102_AO_StartTask(void *h) { DEVICE(h); return task_start(__func__, &d->ao.k); }
+BOOL USB3102_AO_SendSoftTrig(void *h) { DEVICE(h); return task_trig(__func__, &d->ao.k); }
+BOOL USB3102_AO_StopTask(void *h) { DEVICE(h); return task_stop(__func__, &d->ao.k); }
+BOOL USB3102_AO_ReleaseTask(void *h) { DEVICE(h); ao_hold(d); return task_release(__func__, &d->ao.k); }
+BOOL USB3102_AO_WaitUntilTaskDone(void *h, double fTimeout) { DEVICE(h); return wait_done(__func__, ao_done, &d->ao, fTimeout); }
+
+BOOL USB3102_AO_GetStatus(void *h, TASK_STATUS *s)
+{
+    DEVICE(h);
+    AOTask *t = &d->ao;
+    int64_t k = task_elapsed(&t->k, now());
+    task_status(&t->k, s);
+    ao_step(t, now());
+    s->bTaskDone = ao_done(t);
+    s->nAvailSampsPerChan = s->nMaxAvailSampsPerChan = (U32)ao_room(t);
+    s->nBufSampsPerChan = AO_BUF_SAMPS;
+    s->nSampsPerChanAcquired = k < 0 ? 0 : (uint64_t)k < ao_count(t) ? (uint64_t)k : ao_count(t);
+    s->nOverflowCnt[1] = t->underflows;
+    return 1;
+}
+
+BOOL USB3102_AO_WriteAnalog(void *h, double *volt, U32 n, U32 *pWritten, U32 *pAvail, double fTimeout)
+{
+    return ao_write(__func__, h, NULL, volt, n, pWritten, pAvail, fTimeout);
+}
+
+BOOL USB3102_AO_WriteBinary(void *h, int16_t *bin, U32 n, U32 *pWritten, U32 *pAvail, double fTimeout)
+{
+    return ao_write(__func__, h, bin, NULL, n, pWritten, pAvail, fTimeout);
+}
+
+BOOL USB3102_AO_ReadbackAnalog(void *h, double *volt)
+{
+    DEVICE(h);
+    for (U32 ch = 0; ch < AO_CHANNELS; ch++) volt[ch] = ao_volt(ao_code(d, ch, now()));
+    return 1;
+}
+
+BOOL USB3102_AO_ReadbackBinary(void *h, int16_t *bin)
+{
+    DEVICE(h);
+    for (U32 ch = 0; ch < AO_CHANNELS; ch++) bin[ch] = ao_code(d, ch, now());
+    return 1;
+}
+
+BOOL USB3102_AO_ScaleBinToVolt(VOLT_RANGE_INFO *r, double *volt, int16_t *bin, U32 n, U32 *done)
+{
+    return bin_to_volt(r, volt, bin, n, done);
+}
+
+BOOL USB3102_AO_ScaleVoltToBin(VOLT_RANGE_INFO *r, int16_t *bin, double *volt, U32 n, U32 *done)
+{
+    return volt_to_bin(r, bin, volt, n, done);
+}
+
 /* ---- analog input ---- */
 static BOOL ai_verify(const char *call, const AI_PARAM *p)
 {
@@ -326,25 +623,21 @@ static BOOL ai_verify(const char *call, const AI_PARAM *p)
         (p->nSampleMode == FINITE && p->nSampsPerChan == 0) || p->nClockSource > 1 || p->nDTriggerDir > 2 ||
         p->nATriggerDir > 2 || (p->bATriggerEn && p->nATrigChannel >= p->nSampChanCount))
         return fail_(call, ERROR_INVALID_PARAMETER, "a parameter out of range");
-    if (!(p->fSampleRate >= AI_MIN_RATE && p->fSampleRate <= AI_MAX_RATE))
-        return fail_(call, ERROR_RATE_OVER_RANGE, "fSampleRate outside the rate info");
-    return 1;
+    return rate_ok(call, p->fSampleRate);
 }
 
-/* Samples per channel taken since the trigger, up to the time tm. */
+/* Samples per channel taken from the trigger to the time tm. */
 static uint64_t ai_acquired(const AITask *t, double tm)
 {
-    uint64_t n;
-    if (!t->started || t->t0 < 0) return 0;
-    if (tm > t->tend) tm = t->tend;
-    n = (uint64_t)((tm - t->t0) * t->p.fSampleRate * 1000);
-    return t->p.nSampleMode == FINITE && n > t->p.nSampsPerChan ? t->p.nSampsPerChan : n;
+    int64_t n = task_elapsed(&t->k, tm);
+    if (n < 0) return 0;
+    return t->k.mode == FINITE && n > t->p.nSampsPerChan ? t->p.nSampsPerChan : (uint64_t)n;
 }
 
 static uint64_t ai_avail(AITask *t)
 {
     uint64_t n = ai_acquired(t, now());
-    if (t->p.nSampleMode == CONTINUOUS && n - t->read > AI_BUF_SAMPS) {
+    if (t->k.mode == CONTINUOUS && n - t->read > AI_BUF_SAMPS) {
         t->read = n - AI_BUF_SAMPS;
         t->overflows++;
     }
@@ -352,18 +645,20 @@ static uint64_t ai_avail(AITask *t)
     return n - t->read;
 }
 
-static BOOL ai_done(const AITask *t) { return t->p.nSampleMode == FINITE && ai_acquired(t, now()) == t->p.nSampsPerChan; }
+static BOOL ai_done(void *t)
+{
+    AITask *i = t;
+    return i->k.mode == FINITE && ai_acquired(i, now()) == i->p.nSampsPerChan;
+}
 
 static BOOL ai_ready(void *t) { return ai_avail(t) > 0; }
 
-static double ai_signal(Device *d, U32 nChannel)
+/* The chosen signal at the time tm: the pin, an internal reference, or an AO output. */
+static double ai_signal(Device *d, U32 nChannel, double tm)
 {
-    switch (d->ai.p.nSampleSignal) {
-    case 0: return setting("USB3102_STUB_AI_VOLTS", nChannel);
-    case 2: return 4.096;
-    case 3: return -4.096;
-    default: return 0;
-    }
+    U32 s = d->ai.p.nSampleSignal;
+    if (s >= 4) return (s & 1 ? -1 : 1) * ao_volt(ao_code(d, (s - 4) / 2, tm));
+    return s == 0 ? setting("USB3102_STUB_AI_VOLTS", nChannel) : s == 2 ? 4.096 : s == 3 ? -4.096 : 0;
 }
 
 /* Reads channel blocks: the first n values are the first scanned channel's, the next n the second's. */
@@ -372,11 +667,11 @@ static BOOL ai_read(const char *call, void *h, int16_t *bin, double *volt, U32 n
 {
     Device *d = device(call, h);
     AITask *t = d ? &d->ai : NULL;
-    double end = now() + fTimeout;
+    double end = now() + fTimeout, tm = end - fTimeout;
     U32 got = n;
     if (!d) return 0;
-    if (!t->inited) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "no AI task");
-    if (t->p.nSampleMode != ONE_DEMAND) {
+    if (!t->k.inited) return fail_(call, ERROR_SAMPLE_TASK_FAIL, "no AI task");
+    if (t->k.mode != ONE_DEMAND) {
         while (ai_avail(t) < n && now() < end && !ai_done(t)) sleep_s(0.001);
         if (ai_avail(t) < n) got = (U32)ai_avail(t);
     }
@@ -384,28 +679,24 @@ static BOOL ai_read(const char *call, void *h, int16_t *bin, double *volt, U32 n
         VOLT_RANGE_INFO r;
         range_info(&r, t->p.CHParam[c].nSampleRange, ai_ranges[t->p.CHParam[c].nSampleRange]);
         for (U32 k = 0; k < got; k++) {
-            int16_t code = to_code(&r, ai_signal(d, t->p.CHParam[c].nChannel));
+            if (t->k.mode != ONE_DEMAND) tm = t->k.t0 + (t->read + k) / (t->k.rate * 1000);
+            int16_t code = to_code(&r, ai_signal(d, t->p.CHParam[c].nChannel, tm));
             if (bin) bin[c * got + k] = code;
             if (volt) volt[c * got + k] = to_volt(&r, code);
         }
     }
-    if (t->p.nSampleMode != ONE_DEMAND) t->read += got;
+    if (t->k.mode != ONE_DEMAND) t->read += got;
     *pRead = got;
-    *pAvail = t->p.nSampleMode != ONE_DEMAND ? (U32)ai_avail(t) : 0;
+    *pAvail = t->k.mode != ONE_DEMAND ? (U32)ai_avail(t) : 0;
     return got == n ? 1 : fail_(call, ERROR_NO_READABLE_SEGMENTS, "fewer samples came in time than asked");
 }
 
-BOOL USB3102_AI_VerifyParam(void *h, AI_PARAM *p)
-{
-    DEVICE(h);
-    return ai_verify(__func__, p);
-}
-
+BOOL USB3102_AI_VerifyParam(void *h, AI_PARAM *p) { DEVICE(h); return ai_verify(__func__, p); }
 BOOL USB3102_AI_ResetParam(void *h, AI_PARAM *p) { DEVICE(h); ai_defaults(p); return 1; }
 BOOL USB3102_AI_SaveParam(void *h, AI_PARAM *p) { DEVICE(h); d->aiSaved = *p; return 1; }
 BOOL USB3102_AI_LoadParam(void *h, AI_PARAM *p) { DEVICE(h); *p = d->aiSaved; return 1; }
 BOOL USB3102_AI_GetMainInfo(void *h, U32 *pInfo) { DEVICE(h); main_info(pInfo, AI_CHANNELS, 4, AI_BUF_SAMPS); return 1; }
-BOOL USB3102_AI_GetRateInfo(void *h, SAMP_RATE_INFO *r) { DEVICE(h); rate_info(r, AI_MAX_RATE, AI_MIN_RATE); return 1; }
+BOOL USB3102_AI_GetRateInfo(void *h, SAMP_RATE_INFO *r) { DEVICE(h); rate_info(r, MAX_RATE, MIN_RATE); return 1; }
 BOOL USB3102_AI_IsCaled(void *h, BOOL *pCaled) { DEVICE(h); *pCaled = d->aiCaled; return 1; }
 BOOL USB3102_AI_SelfCal(void *h) { DEVICE(h); d->aiCaled = 1; return 1; }
 
@@ -421,10 +712,9 @@ BOOL USB3102_AI_InitTask(void *h, AI_PARAM *p, void *hEvent)
 {
     DEVICE(h);
     if (!ai_verify(__func__, p)) return 0;
-    memset(&d->ai, 0, sizeof d->ai);
-    d->aiCnt[0]++;
-    d->ai.inited = 1;
+    task_init(&d->ai.k, p->nSampleMode, p->fSampleRate, p->bDTriggerEn || p->bATriggerEn, p->nClockSource);
     d->ai.p = *p;
+    d->ai.read = d->ai.overflows = d->ai.maxAvail = 0;
     bind_event(hEvent, ai_ready, &d->ai);
     return 1;
 }
@@ -432,49 +722,27 @@ BOOL USB3102_AI_InitTask(void *h, AI_PARAM *p, void *hEvent)
 BOOL USB3102_AI_StartTask(void *h)
 {
     DEVICE(h);
-    AITask *t = &d->ai;
-    if (!t->inited) return FAIL(ERROR_SAMPLE_TASK_FAIL, "no AI task");
-    d->aiCnt[2]++;
-    t->started = 1;
-    t->read = 0;
-    t->tend = INFINITY;
-    /* samples come from the start, or from the soft trigger when a trigger is enabled; CLKIN brings no clock */
-    t->t0 = t->p.nClockSource == 0 && !t->p.bDTriggerEn && !t->p.bATriggerEn ? now() : -1;
-    return 1;
+    d->ai.read = 0;
+    return task_start(__func__, &d->ai.k);
 }
 
-BOOL USB3102_AI_SendSoftTrig(void *h)
-{
-    DEVICE(h);
-    AITask *t = &d->ai;
-    if (!t->started) return FAIL(ERROR_SAMPLE_TASK_FAIL, "the AI task is not started");
-    if (t->t0 < 0 && t->p.nClockSource == 0) t->t0 = now();
-    return 1;
-}
+BOOL USB3102_AI_SendSoftTrig(void *h) { DEVICE(h); return task_trig(__func__, &d->ai.k); }
+BOOL USB3102_AI_StopTask(void *h) { DEVICE(h); return task_stop(__func__, &d->ai.k); }
+BOOL USB3102_AI_ReleaseTask(void *h) { DEVICE(h); return task_release(__func__, &d->ai.k); }
+BOOL USB3102_AI_WaitUntilTaskDone(void *h, double fTimeout) { DEVICE(h); return wait_done(__func__, ai_done, &d->ai, fTimeout); }
 
 BOOL USB3102_AI_GetStatus(void *h, TASK_STATUS *s)
 {
     DEVICE(h);
     AITask *t = &d->ai;
-    memset(s, 0, sizeof *s);
+    task_status(&t->k, s);
     s->nAvailSampsPerChan = (U32)ai_avail(t);
     s->bTaskDone = ai_done(t);
-    s->bTriggered = t->started && t->t0 >= 0;
-    s->nTaskState = t->started && t->tend == INFINITY;
     s->nMaxAvailSampsPerChan = t->maxAvail;
-    s->nBufSampsPerChan = t->p.nSampleMode == FINITE ? t->p.nSampsPerChan : AI_BUF_SAMPS;
+    s->nBufSampsPerChan = t->k.mode == FINITE ? t->p.nSampsPerChan : AI_BUF_SAMPS;
     s->nSampsPerChanAcquired = ai_acquired(t, now());
     s->nOverflowCnt[1] = t->overflows;
-    memcpy(&s->nInitTaskCnt, d->aiCnt, sizeof d->aiCnt);
     return 1;
-}
-
-BOOL USB3102_AI_WaitUntilTaskDone(void *h, double fTimeout)
-{
-    DEVICE(h);
-    double end = now() + fTimeout;
-    while (!ai_done(&d->ai) && now() < end) sleep_s(0.001);
-    return ai_done(&d->ai) ? 1 : FAIL(ERROR_TIMEOUT, "the AI task is not done");
 }
 
 BOOL USB3102_AI_ReadAnalog(void *h, double *volt, U32 n, U32 *pRead, U32 *pAvail, double fTimeout)
@@ -487,24 +755,6 @@ BOOL USB3102_AI_ReadBinary(void *h, int16_t *bin, U32 n, U32 *pRead, U32 *pAvail
     return ai_read(__func__, h, bin, NULL, n, pRead, pAvail, fTimeout);
 }
 
-BOOL USB3102_AI_StopTask(void *h)
-{
-    DEVICE(h);
-    if (!d->ai.started) return FAIL(ERROR_SAMPLE_TASK_FAIL, "the AI task is not started");
-    d->aiCnt[3]++;
-    d->ai.tend = now();
-    return 1;
-}
-
-BOOL USB3102_AI_ReleaseTask(void *h)
-{
-    DEVICE(h);
-    if (!d->ai.inited) return FAIL(ERROR_SAMPLE_TASK_FAIL, "no AI task");
-    d->aiCnt[1]++;
-    memset(&d->ai, 0, sizeof d->ai);
-    return 1;
-}
-
 BOOL USB3102_AI_ScaleBinToVolt(VOLT_RANGE_INFO *r, void *pGainInfo, double *volt, int16_t *bin, U32 n, U32 *done)
 {
     return bin_to_volt(r, volt, bin, n, done);
@@ -514,3 +764,107 @@ BOOL USB3102_AI_ScaleVoltToBin(VOLT_RANGE_INFO *r, void *pGainInfo, int16_t *bin
 {
     return volt_to_bin(r, bin, volt, n, done);
 }
+
+/* ---- digital I/O: port 0 has 8 lines, port 1 has 4; output lines read back what was written ---- */
+static const U32 dio_lines[2] = { 8, 4 };
+
+static BOOL dio_ok(const char *call, U32 nPort, U32 nLine)
+{
+    return nPort < 2 && nLine < dio_lines[nPort] ? 1 : fail_(call, ERROR_INVALID_PARAMETER, "no such port or line");
+}
+#define DIO(h, nPort, nLine) DEVICE(h); if (!dio_ok(__func__, nPort, nLine)) return 0
+
+static U32 dio_levels(Device *d, U32 nPort)
+{
+    U32 in = (U32)setting("USB3102_STUB_DI_PORTS", nPort);
+    return ((d->dioOut[nPort] & d->dioDir[nPort]) | (in & ~d->dioDir[nPort])) & ((1u << dio_lines[nPort]) - 1);
+}
+
+/* Sets a port's written levels and output lines; counter n counts the edges of port 0 line n. */
+static BOOL dio_set(Device *d, U32 nPort, U32 out, U32 dir)
+{
+    U32 before = dio_levels(d, 0), after;
+    d->dioOut[nPort] = out;
+    d->dioDir[nPort] = dir;
+    after = dio_levels(d, 0);
+    for (int n = 0; n < 2; n++) {
+        Counter *c = &d->ctr[n];
+        U32 a = before >> n & 1, b = after >> n & 1;
+        if (c->running && a != b && (c->dir == 2 || c->dir == b)) c->count++;
+    }
+    return 1;
+}
+
+BOOL USB3102_DIO_InitTask(void *h, U32 nPort, DIO_PARAM *p)
+{
+    DIO(h, nPort, 0);
+    U32 dir = 0;
+    for (U32 i = 0; i < dio_lines[nPort]; i++) dir |= (U32)!!p->bOutputEn[i] << i;
+    return dio_set(d, nPort, d->dioOut[nPort], dir);
+}
+
+BOOL USB3102_DIO_GetParam(void *h, U32 nPort, DIO_PARAM *p)
+{
+    DIO(h, nPort, 0);
+    memset(p, 0, sizeof *p);
+    for (U32 i = 0; i < dio_lines[nPort]; i++) p->bOutputEn[i] = d->dioDir[nPort] >> i & 1;
+    return 1;
+}
+
+BOOL USB3102_DIO_ReleaseTask(void *h, U32 nPort) { DIO(h, nPort, 0); return dio_set(d, nPort, d->dioOut[nPort], 0); }
+BOOL USB3102_DIO_ReadPort(void *h, U32 nPort, U32 *pData) { DIO(h, nPort, 0); *pData = dio_levels(d, nPort); return 1; }
+BOOL USB3102_DIO_WritePort(void *h, U32 nPort, U32 nData) { DIO(h, nPort, 0); return dio_set(d, nPort, nData, d->dioDir[nPort]); }
+
+BOOL USB3102_DIO_ReadLines(void *h, U32 nPort, U32 *lines)
+{
+    DIO(h, nPort, 0);
+    for (U32 i = 0; i < dio_lines[nPort]; i++) lines[i] = dio_levels(d, nPort) >> i & 1;
+    return 1;
+}
+
+BOOL USB3102_DIO_WriteLines(void *h, U32 nPort, U32 *lines)
+{
+    DIO(h, nPort, 0);
+    U32 out = 0;
+    for (U32 i = 0; i < dio_lines[nPort]; i++) out |= (U32)!!lines[i] << i;
+    return dio_set(d, nPort, out, d->dioDir[nPort]);
+}
+
+BOOL USB3102_DIO_ReadLine(void *h, U32 nPort, U32 nLine, U32 *pData)
+{
+    DIO(h, nPort, nLine);
+    *pData = dio_levels(d, nPort) >> nLine & 1;
+    return 1;
+}
+
+BOOL USB3102_DIO_WriteLine(void *h, U32 nPort, U32 nLine, U32 nData)
+{
+    DIO(h, nPort, nLine);
+    return dio_set(d, nPort, (d->dioOut[nPort] & ~(1u << nLine)) | (U32)!!nData << nLine, d->dioDir[nPort]);
+}
+
+/* ---- counters ---- */
+static Counter *counter(const char *call, Device *d, U32 nChannel, BOOL inited)
+{
+    if (nChannel >= 2) fail_(call, ERROR_INVALID_PARAMETER, "no such counter");
+    else if (inited && !d->ctr[nChannel].inited) fail_(call, ERROR_SAMPLE_TASK_FAIL, "no counter task");
+    else return &d->ctr[nChannel];
+    return NULL;
+}
+#define COUNTER(h, nChannel, inited) DEVICE(h); Counter *c = counter(__func__, d, nChannel, inited); if (!c) return 0
+
+BOOL USB3102_CTR_InitTask(void *h, U32 nChannel, CTR_PARAM *p)
+{
+    COUNTER(h, nChannel, 0);
+    if (p->nPulseDir > 2) return FAIL(ERROR_INVALID_PARAMETER, "nPulseDir out of range");
+    c->inited = 1;
+    c->running = 0;
+    c->dir = p->nPulseDir;
+    if (p->bInitReset) c->count = 0;
+    return 1;
+}
+
+BOOL USB3102_CTR_StartTask(void *h, U32 nChannel) { COUNTER(h, nChannel, 1); c->running = 1; return 1; }
+BOOL USB3102_CTR_StopTask(void *h, U32 nChannel) { COUNTER(h, nChannel, 1); c->running = 0; return 1; }
+BOOL USB3102_CTR_ReadCounter(void *h, U32 nChannel, U32 *pCountVal) { COUNTER(h, nChannel, 1); *pCountVal = c->count; return 1; }
+BOOL USB3102_CTR_ReleaseTask(void *h, U32 nChannel) { COUNTER(h, nChannel, 1); c->inited = c->running = 0; return 1; }

@@ -77,4 +77,102 @@ namespace Sys.Tests
             USB3102.USB3102_DEV_Release(hDevice);
         }
     }
+
+    /// <summary>J4: analog output, read back and seen by analog input.</summary>
+    public class AnalogOutputTests
+    {
+        [Fact]
+        public void OnDemandOutputIsReadBackAndSeenByAnalogInputOnTheAO0Signal()
+        {
+            UInt32 nWritten = 0, nAvail = 0, nRead = 0;
+            IntPtr hDevice = USB3102.USB3102_DEV_Create(0, false);
+            USB3102.USB3102_AO_PARAM AOParam = new USB3102.USB3102_AO_PARAM();
+            Assert.True(USB3102.USB3102_AO_ResetParam(hDevice, ref AOParam));
+            AOParam.CHParam0.bChannelEn = 1;
+            AOParam.CHParam1.bChannelEn = 1;
+            AOParam.nSampleMode = USB3102.USB3102_AO_SAMPMODE_ONE_DEMAND;
+            Assert.True(USB3102.USB3102_AO_InitTask(hDevice, ref AOParam, IntPtr.Zero));
+            Assert.True(USB3102.USB3102_AO_WriteAnalog(hDevice, new double[] { 2.5, -1.25 }, 1, ref nWritten, ref nAvail, 1.0));
+
+            double[] fReadback = new double[2];
+            Assert.True(USB3102.USB3102_AO_ReadbackAnalog(hDevice, fReadback));
+            Assert.InRange(fReadback[0], 2.5 - 20.0 / 65536, 2.5 + 20.0 / 65536);
+            Assert.InRange(fReadback[1], -1.25 - 20.0 / 65536, -1.25 + 20.0 / 65536);
+
+            USB3102.USB3102_AI_PARAM AIParam = new USB3102.USB3102_AI_PARAM();
+            Assert.True(USB3102.USB3102_AI_ResetParam(hDevice, ref AIParam));
+            AIParam.nSampleSignal = USB3102.USB3102_AI_SAMPSIGNAL_AO0;
+            AIParam.nSampleMode = USB3102.USB3102_AI_SAMPMODE_ONE_DEMAND;
+            double[] fVoltArray = new double[1];
+            Assert.True(USB3102.USB3102_AI_InitTask(hDevice, ref AIParam, IntPtr.Zero));
+            Assert.True(USB3102.USB3102_AI_ReadAnalog(hDevice, fVoltArray, 1, ref nRead, ref nAvail, 1.0));
+            Assert.Equal(fReadback[0], fVoltArray[0], 3);
+            Assert.True(USB3102.USB3102_AI_ReleaseTask(hDevice));
+            Assert.True(USB3102.USB3102_AO_ReleaseTask(hDevice));
+            USB3102.USB3102_DEV_Release(hDevice);
+        }
+    }
+
+    /// <summary>J5 and J6: counters and digital I/O on port 0 and port 1.</summary>
+    public class CounterAndDigitalTests
+    {
+        static USB3102.USB3102_DIO_PARAM AllOutputs()
+        {
+            return new USB3102.USB3102_DIO_PARAM { bOutputEn0 = 1, bOutputEn1 = 1, bOutputEn2 = 1, bOutputEn3 = 1,
+                                                   bOutputEn4 = 1, bOutputEn5 = 1, bOutputEn6 = 1, bOutputEn7 = 1 };
+        }
+
+        [Fact]
+        public void CounterCountsTheRisingEdgesWrittenToItsLineUntilStopped()
+        {
+            UInt32 nCount = 99;
+            IntPtr hDevice = USB3102.USB3102_DEV_Create(0, false);
+            USB3102.USB3102_DIO_PARAM DIOParam = AllOutputs();
+            Assert.True(USB3102.USB3102_DIO_InitTask(hDevice, 0, ref DIOParam));
+            Assert.True(USB3102.USB3102_DIO_WritePort(hDevice, 0, 0));
+            USB3102.USB3102_CTR_PARAM CTRParam = new USB3102.USB3102_CTR_PARAM
+            {
+                nPulseDir = USB3102.USB3102_CTR_PULSEDIR_RISING, bInitReset = 1
+            };
+            Assert.True(USB3102.USB3102_CTR_InitTask(hDevice, 1, ref CTRParam));
+            Assert.True(USB3102.USB3102_CTR_StartTask(hDevice, 1));
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.True(USB3102.USB3102_DIO_WriteLine(hDevice, 0, 1, 1));
+                Assert.True(USB3102.USB3102_DIO_WriteLine(hDevice, 0, 1, 0));
+                Assert.True(USB3102.USB3102_DIO_WriteLine(hDevice, 0, 0, (UInt32)(i % 2)));
+            }
+            Assert.True(USB3102.USB3102_CTR_StopTask(hDevice, 1));
+            Assert.True(USB3102.USB3102_DIO_WritePort(hDevice, 0, 0xFF));
+            Assert.True(USB3102.USB3102_CTR_ReadCounter(hDevice, 1, ref nCount));
+            Assert.Equal(3u, nCount);
+            Assert.True(USB3102.USB3102_CTR_ReleaseTask(hDevice, 1));
+            Assert.True(USB3102.USB3102_DIO_ReleaseTask(hDevice, 0));
+        }
+
+        [Fact]
+        public void OutputLinesReadBackAndALinePastPortOneIsRefused()
+        {
+            UInt32 nPortData = 0, nLineData = 0;
+            IntPtr hDevice = USB3102.USB3102_DEV_Create(0, false);
+            USB3102.USB3102_DIO_PARAM DIOParam = AllOutputs();
+            DIOParam.bOutputEn0 = 0;
+            Assert.True(USB3102.USB3102_DIO_InitTask(hDevice, 0, ref DIOParam));
+            Assert.True(USB3102.USB3102_DIO_WritePort(hDevice, 0, 0xA5));
+            Assert.True(USB3102.USB3102_DIO_ReadPort(hDevice, 0, ref nPortData));
+            Assert.Equal(0xA4u, nPortData); // line 0 is an input, at the default level 0
+            UInt32[] bLineDataArray = new UInt32[8];
+            Assert.True(USB3102.USB3102_DIO_ReadLines(hDevice, 0, bLineDataArray));
+            Assert.Equal(new UInt32[] { 0, 0, 1, 0, 0, 1, 0, 1 }, bLineDataArray);
+
+            Assert.True(USB3102.USB3102_DIO_InitTask(hDevice, 1, ref DIOParam));
+            Assert.True(USB3102.USB3102_DIO_WriteLine(hDevice, 1, 3, 1));
+            Assert.True(USB3102.USB3102_DIO_ReadLine(hDevice, 1, 3, ref nLineData));
+            Assert.Equal(1u, nLineData);
+            Assert.False(USB3102.USB3102_DIO_WriteLine(hDevice, 1, 4, 1));
+            Assert.False(USB3102.USB3102_DIO_ReadLine(hDevice, 1, 4, ref nLineData));
+            Assert.True(USB3102.USB3102_DIO_ReleaseTask(hDevice, 0));
+            Assert.True(USB3102.USB3102_DIO_ReleaseTask(hDevice, 1));
+        }
+    }
 }
