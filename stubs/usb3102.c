@@ -2,12 +2,16 @@
  * (Kernel32.dll events, msvcrt.dll keys). There is no hardware: a plain model of the device, computed from
  * what the caller hands in and from the USB3102_STUB_* environment settings that README.md lists.
  * Each export takes the signature of its C# declaration: BOOL is a 32-bit int, a handle a pointer. */
+#include <errno.h>
+#include <fcntl.h>
 #include <math.h>
 #include <poll.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
+#include <sys/statvfs.h>
 #include <termios.h>
 #include <time.h>
 #include <unistd.h>
@@ -868,3 +872,76 @@ BOOL USB3102_CTR_StartTask(void *h, U32 nChannel) { COUNTER(h, nChannel, 1); c->
 BOOL USB3102_CTR_StopTask(void *h, U32 nChannel) { COUNTER(h, nChannel, 1); c->running = 0; return 1; }
 BOOL USB3102_CTR_ReadCounter(void *h, U32 nChannel, U32 *pCountVal) { COUNTER(h, nChannel, 1); *pCountVal = c->count; return 1; }
 BOOL USB3102_CTR_ReleaseTask(void *h, U32 nChannel) { COUNTER(h, nChannel, 1); c->inited = c->running = 0; return 1; }
+
+/* ---- disk files: a handle is the file descriptor ---- */
+#define FD(h) ((int)(intptr_t)(h))
+static BOOL fail_errno(const char *call) { return fail_(call, errno, strerror(errno)); }
+
+void *USB3102_FILE_Create(const char *strFileName, int nOptMode)
+{
+    static const int flags[] = { 0, O_CREAT | O_EXCL, O_CREAT | O_TRUNC, 0, O_CREAT }; /* by USB3102_FILE_OPTMODE */
+    int fd = nOptMode < 1 || nOptMode > 4 ? (errno = EINVAL, -1) : open(strFileName, O_RDWR | flags[nOptMode], 0666);
+    if (fd < 0) fail_errno(__func__);
+    return fd < 0 ? INVALID : (void *)(intptr_t)fd;
+}
+
+U32 USB3102_FILE_Read(void *h, void *pDataBuffer, U32 nSizeBytes)
+{
+    ssize_t n = read(FD(h), pDataBuffer, nSizeBytes);
+    return n < 0 ? fail_errno(__func__) : (U32)n;
+}
+
+U32 USB3102_FILE_Write(void *h, void *pDataBuffer, U32 nSizeBytes)
+{
+    ssize_t n = write(FD(h), pDataBuffer, nSizeBytes);
+    return n < 0 ? fail_errno(__func__) : (U32)n;
+}
+
+uint64_t USB3102_FILE_GetLength(void *h)
+{
+    struct stat st;
+    return fstat(FD(h), &st) < 0 ? fail_errno(__func__) : (uint64_t)st.st_size;
+}
+
+BOOL USB3102_FILE_SetOffset(void *h, int64_t nOffsetBytes, int nBaseMode)
+{
+    static const int whence[] = { SEEK_SET, SEEK_CUR, SEEK_END }; /* by USB3102_FILE_BASEMODE */
+    if (nBaseMode < 0 || nBaseMode > 2) return FAIL(ERROR_INVALID_PARAMETER, "no such base mode");
+    return lseek(FD(h), nOffsetBytes, whence[nBaseMode]) < 0 ? fail_errno(__func__) : 1;
+}
+
+uint64_t USB3102_FILE_GetDiskFreeBytes(const char *strDiskName)
+{
+    struct statvfs st;
+    return statvfs(strDiskName, &st) < 0 ? fail_errno(__func__) : (uint64_t)st.f_bavail * st.f_frsize;
+}
+
+BOOL USB3102_FILE_Release(void *h) { return close(FD(h)) < 0 ? fail_errno(__func__) : 1; }
+
+/* ---- helpers ---- */
+BOOL USB3102_AUX_kbhit(void) { return _kbhit() != 0; }
+signed char USB3102_AUX_getch(void) { return (signed char)_getch(); }
+BOOL USB3102_AUX_DelayTime(U32 nMicrosecond) { sleep_s(nMicrosecond / 1e6); return 1; }
+
+/* A monotonic clock in the unit asked; AUTO takes the largest unit that counts at least one, and names it. */
+double USB3102_AUX_GetCPUTime(int nUnitType, int *pRetUnitType, char *strUnitType)
+{
+    static const double ns_per_unit[] = { 1, 1e3, 1e6, 1e9, 60e9, 3600e9, 86400e9 };
+    static const char *names[] = { "ns", "us", "ms", "s", "m", "h", "d" };
+    double ns = now() * 1e9;
+    int u = nUnitType;
+    if (u < 0 || u > 7) return FAIL(ERROR_INVALID_PARAMETER, "no such unit");
+    if (u == 7) {
+        for (u = 6; u > 0 && ns < ns_per_unit[u]; u--) continue;
+        strcpy(strUnitType, names[u]);
+    }
+    *pRetUnitType = u;
+    return ns / ns_per_unit[u];
+}
+
+BOOL USB3102_AUX_GetLastErrorInfo(const char *strErrorInfo, U32 nInfoBytes, U32 *pRetBytes, BOOL bShowDialog)
+{
+    *pRetBytes = (U32)strlen(last_error);
+    if (bShowDialog) printf("%s\n", last_error), fflush(stdout);
+    return 1;
+}

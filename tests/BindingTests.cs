@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace Sys.Tests
@@ -173,6 +175,50 @@ namespace Sys.Tests
             Assert.False(USB3102.USB3102_DIO_ReadLine(hDevice, 1, 4, ref nLineData));
             Assert.True(USB3102.USB3102_DIO_ReleaseTask(hDevice, 0));
             Assert.True(USB3102.USB3102_DIO_ReleaseTask(hDevice, 1));
+        }
+    }
+
+    /// <summary>J7 and J8: disk files and helpers of USB3102RSV.</summary>
+    public class FileAndHelperTests
+    {
+        [Fact]
+        public void WrittenBytesAreReadBackFromTheEndAndAMissingFileIsRefused()
+        {
+            string strFileName = Path.Combine(Path.GetTempPath(), "usb3102-" + Guid.NewGuid() + ".bin");
+            byte[] data = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
+            byte[] back = new byte[16];
+            IntPtr pBuffer = Marshal.AllocHGlobal(32);
+            Assert.Equal((IntPtr)(-1), USB3102RSV.USB3102_FILE_Create(strFileName, USB3102RSV.USB3102_FILE_OPTMODE_OPEN_EXISTING));
+
+            IntPtr hFile = USB3102RSV.USB3102_FILE_Create(strFileName, USB3102RSV.USB3102_FILE_OPTMODE_CREATE_NEW);
+            Marshal.Copy(data, 0, pBuffer, 32);
+            Assert.Equal(32u, USB3102RSV.USB3102_FILE_Write(hFile, pBuffer, 32));
+            Assert.True(USB3102RSV.USB3102_FILE_SetOffset(hFile, -16, USB3102RSV.USB3102_FILE_BASEMODE_END));
+            Assert.Equal(16u, USB3102RSV.USB3102_FILE_Read(hFile, pBuffer, 16));
+            Marshal.Copy(pBuffer, back, 0, 16);
+            Assert.Equal(data.Skip(16), back);
+            Assert.Equal(32ul, USB3102RSV.USB3102_FILE_GetLength(hFile));
+            Assert.True(USB3102RSV.USB3102_FILE_Release(hFile));
+            Assert.Equal((IntPtr)(-1), USB3102RSV.USB3102_FILE_Create(strFileName, USB3102RSV.USB3102_FILE_OPTMODE_CREATE_NEW));
+            Marshal.FreeHGlobal(pBuffer);
+            File.Delete(strFileName);
+        }
+
+        [Fact]
+        public void CpuTimeGrowsByTheDelayAndAFailedCallLeavesItsError()
+        {
+            int nRetUnitType = -1;
+            sbyte[] strUnitType = new sbyte[8];
+            UInt32 nRetBytes = 0;
+            double fStart = USB3102RSV.USB3102_USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
+            Assert.True(USB3102RSV.USB3102_AUX_DelayTime(20000));
+            double fEnd = USB3102RSV.USB3102_USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
+            Assert.InRange(fEnd - fStart, 20.0, 1000.0);
+            Assert.Equal(USB3102RSV.USB3102_UNIT_TYPE_MS, nRetUnitType);
+
+            Assert.Equal((IntPtr)(-1), USB3102.USB3102_DEV_Create(5, false));
+            Assert.True(USB3102RSV.USB3102_AUX_GetLastErrorInfo(new string(' ', 256), 256, ref nRetBytes, false));
+            Assert.True(nRetBytes > 0);
         }
     }
 }
