@@ -521,9 +521,10 @@ static BOOL ao_write(const char *call, void *h, const int16_t *bin, const double
     for (U32 k = 0; k < put; k++)
         for (U32 ch = 0; ch < AO_CHANNELS; ch++) {
             int s = ao_slot(t, ch);
-            int16_t code = s < 0 ? 0 : bin ? bin[s * n + k] : to_code(&r, volt[s * n + k]);
-            if (s >= 0 && t->k.mode == ONE_DEMAND) d->aoCode[ch] = code;
-            else if (s >= 0) t->buf[s][(t->written + k) % AO_BUF_SAMPS] = code;
+            if (s < 0) continue;
+            int16_t code = bin ? bin[s * n + k] : to_code(&r, volt[s * n + k]);
+            if (t->k.mode == ONE_DEMAND) d->aoCode[ch] = code;
+            else t->buf[s][(t->written + k) % AO_BUF_SAMPS] = code;
         }
     if (t->k.mode != ONE_DEMAND) t->written += put;
     *pWritten = put;
