@@ -248,6 +248,11 @@ U32 USB3102_DEV_GetCount(void) { return device_count(); }
 BOOL USB3102_DEV_Find(BOOL *bLgcIdxList, BOOL *bPhysIdxList, BOOL *bUsedList, U32 nDemandCnt, U32 *pFoundCnt)
 {
     *pFoundCnt = (U32)device_count() < nDemandCnt ? (U32)device_count() : nDemandCnt;
+    for (U32 i = 0; i < nDemandCnt; i++) {
+        bLgcIdxList[i] = i < (U32)device_count();
+        bPhysIdxList[i] = bUsedList[i] = 0; /* no other program holds a device here */
+        for (int j = 0; j < device_count(); j++) bPhysIdxList[i] |= devs[j].phys == i;
+    }
     return 1;
 }
 
@@ -940,8 +945,9 @@ double USB3102_AUX_GetCPUTime(int nUnitType, int *pRetUnitType, char *strUnitTyp
     return ns / ns_per_unit[u];
 }
 
-BOOL USB3102_AUX_GetLastErrorInfo(const char *strErrorInfo, U32 nInfoBytes, U32 *pRetBytes, BOOL bShowDialog)
+BOOL USB3102_AUX_GetLastErrorInfo(char *strErrorInfo, U32 nInfoBytes, U32 *pRetBytes, BOOL bShowDialog)
 {
+    if (nInfoBytes > 0) snprintf(strErrorInfo, nInfoBytes, "%s", last_error);
     *pRetBytes = (U32)strlen(last_error);
     if (bShowDialog) printf("%s\n", last_error), fflush(stdout);
     return 1;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using Xunit;
 
 namespace Sys.Tests
@@ -12,11 +13,16 @@ namespace Sys.Tests
         [Fact]
         public void OpensByPhysicalIndexAfterSettingItKeepsTheUserPIDAndRefusesAMissingDevice()
         {
-            UInt32 nLgcIdx = 9, nPhysIdx = 0, nUserPID = 0;
+            UInt32 nLgcIdx = 9, nPhysIdx = 0, nUserPID = 0, nFoundCnt = 0;
             IntPtr hDevice = USB3102.USB3102_DEV_Create(0, false);
             Assert.True(USB3102RSV.USB3102_DEV_SetPhysIdx(hDevice, 7));
             Assert.True(USB3102RSV.USB3102_DEV_SetUserPID(hDevice, 0x1234));
             Assert.True(USB3102.USB3102_DEV_Release(hDevice));
+            bool[] bLgcIdxList = new bool[8], bPhysIdxList = new bool[8], bUsedList = new bool[8];
+            Assert.True(USB3102RSV.USB3102_DEV_Find(bLgcIdxList, bPhysIdxList, bUsedList, 8, ref nFoundCnt));
+            Assert.Equal(1u, nFoundCnt);
+            Assert.Equal(new[] { 0 }, Enumerable.Range(0, 8).Where(i => bLgcIdxList[i]));
+            Assert.Equal(new[] { 7 }, Enumerable.Range(0, 8).Where(i => bPhysIdxList[i]));
 
             hDevice = USB3102.USB3102_DEV_Create(7, true);
             Assert.True(USB3102.USB3102_DEV_GetCurrentIdx(hDevice, ref nLgcIdx, ref nPhysIdx));
@@ -210,6 +216,7 @@ namespace Sys.Tests
             int nRetUnitType = -1;
             sbyte[] strUnitType = new sbyte[8];
             UInt32 nRetBytes = 0;
+            StringBuilder strErrorInfo = new StringBuilder(256);
             double fStart = USB3102RSV.USB3102_USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
             Assert.True(USB3102RSV.USB3102_AUX_DelayTime(20000));
             double fEnd = USB3102RSV.USB3102_USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
@@ -217,8 +224,9 @@ namespace Sys.Tests
             Assert.Equal(USB3102RSV.USB3102_UNIT_TYPE_MS, nRetUnitType);
 
             Assert.Equal((IntPtr)(-1), USB3102.USB3102_DEV_Create(5, false));
-            Assert.True(USB3102RSV.USB3102_AUX_GetLastErrorInfo(new string(' ', 256), 256, ref nRetBytes, false));
-            Assert.True(nRetBytes > 0);
+            Assert.True(USB3102RSV.USB3102_AUX_GetLastErrorInfo(strErrorInfo, 256, ref nRetBytes, false));
+            Assert.StartsWith("USB3102_DEV_Create: ", strErrorInfo.ToString());
+            Assert.Equal((int)nRetBytes, strErrorInfo.Length);
         }
     }
 }

@@ -48,7 +48,7 @@ namespace Sys {
 
         //功能：查找设备
         [DllImport("USB3102.DLL")]
-        public static extern bool USB3102_DEV_Find(Boolean[] bLgcIdxList, Boolean[] bPhysIdxList, bool[] bUsedList,
+        public static extern bool USB3102_DEV_Find([Out] Boolean[] bLgcIdxList, [Out] Boolean[] bPhysIdxList, [Out] bool[] bUsedList,
                                                    UInt32 nDemandCnt, ref UInt32 pFoundCnt);
 
         //功能：检查AI是否已做过校准
@@ -151,7 +151,7 @@ namespace Sys {
 
         //功能：获取最后错误信息
         [DllImport("USB3102.DLL")]
-        public static extern bool USB3102_AUX_GetLastErrorInfo(string strErrorInfo, UInt32 nInfoBytes, ref UInt32 pRetBytes,
+        public static extern bool USB3102_AUX_GetLastErrorInfo(System.Text.StringBuilder strErrorInfo, UInt32 nInfoBytes, ref UInt32 pRetBytes,
                                                                Boolean bShowDialog);
     }
 }
