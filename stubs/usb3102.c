@@ -247,11 +247,12 @@ U32 USB3102_DEV_GetCount(void) { return device_count(); }
 
 BOOL USB3102_DEV_Find(BOOL *bLgcIdxList, BOOL *bPhysIdxList, BOOL *bUsedList, U32 nDemandCnt, U32 *pFoundCnt)
 {
-    *pFoundCnt = (U32)device_count() < nDemandCnt ? (U32)device_count() : nDemandCnt;
+    U32 n = (U32)device_count();
+    *pFoundCnt = n < nDemandCnt ? n : nDemandCnt;
     for (U32 i = 0; i < nDemandCnt; i++) {
-        bLgcIdxList[i] = i < (U32)device_count();
+        bLgcIdxList[i] = i < n;
         bPhysIdxList[i] = bUsedList[i] = 0; /* no other program holds a device here */
-        for (int j = 0; j < device_count(); j++) bPhysIdxList[i] |= devs[j].phys == i;
+        for (U32 j = 0; j < n; j++) bPhysIdxList[i] |= devs[j].phys == i;
     }
     return 1;
 }
