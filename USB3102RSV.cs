@@ -145,9 +145,9 @@ namespace Sys {
         public static extern bool USB3102_AUX_DelayTime(UInt32 nMicrosecond);
 
         //功能：获取计算机的CPU准确时间
-        [DllImport("USB3102.DLL", EntryPoint = "USB3102_AUX_GetCPUTime")]
-        public static extern double USB3102_USB3102_AUX_GetCPUTime(int nUnitType, ref int pRetUnitType,
-                                                                   ref sbyte strUnitType);
+        [DllImport("USB3102.DLL")]
+        public static extern double USB3102_AUX_GetCPUTime(int nUnitType, ref int pRetUnitType,
+                                                           ref sbyte strUnitType);
 
         //功能：获取最后错误信息
         [DllImport("USB3102.DLL")]

@@ -217,9 +217,9 @@ namespace Sys.Tests
             sbyte[] strUnitType = new sbyte[8];
             UInt32 nRetBytes = 0;
             StringBuilder strErrorInfo = new StringBuilder(256);
-            double fStart = USB3102RSV.USB3102_USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
+            double fStart = USB3102RSV.USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
             Assert.True(USB3102RSV.USB3102_AUX_DelayTime(20000));
-            double fEnd = USB3102RSV.USB3102_USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
+            double fEnd = USB3102RSV.USB3102_AUX_GetCPUTime(USB3102RSV.USB3102_UNIT_TYPE_MS, ref nRetUnitType, ref strUnitType[0]);
             Assert.InRange(fEnd - fStart, 20.0, 1000.0);
             Assert.Equal(USB3102RSV.USB3102_UNIT_TYPE_MS, nRetUnitType);
 
