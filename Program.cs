@@ -31,7 +31,7 @@ namespace Sys
         /// The timeout is in milliseconds, whereas the driver calls take seconds.
         /// </summary>
         [DllImport("Kernel32.dll")]
-        public static extern int WaitForSingleObject(IntPtr hHandle, int dwMillisenconds);
+        public static extern int WaitForSingleObject(IntPtr hHandle, int dwMilliseconds);
         /// <summary>
         /// Security attributes are passed as a string, so only null is usable; the handle goes to
         /// the InitTask calls.

@@ -254,7 +254,7 @@ namespace Sys
         [DllImport("USB3102.DLL")]
         public static extern bool USB3102_DIO_ReadLine(IntPtr hDevice, UInt32 nPort, UInt32 nLine, ref UInt32 pLineData);
         [DllImport("USB3102.DLL")]
-        public static extern bool USB3102_DIO_WriteLine(IntPtr hDevice, UInt32 nPort, UInt32 nLine, UInt32 pLineData);
+        public static extern bool USB3102_DIO_WriteLine(IntPtr hDevice, UInt32 nPort, UInt32 nLine, UInt32 nLineData);
         [DllImport("USB3102.DLL")]
         public static extern bool USB3102_DIO_ReleaseTask(IntPtr hDevice, UInt32 nPort);
 

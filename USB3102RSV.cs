@@ -73,7 +73,7 @@ namespace Sys {
 
         //功能：设置设备的物理索引
         [DllImport("USB3102.DLL")]
-        public static extern bool USB3102_DEV_SetPhysIdx(IntPtr hDevice, uint pPhysIdx);
+        public static extern bool USB3102_DEV_SetPhysIdx(IntPtr hDevice, uint nPhysIdx);
 
         //功能：获取设备的版本信息
         [DllImport("USB3102.DLL")]
@@ -90,7 +90,7 @@ namespace Sys {
 
         //功能：保存用户定义PID信息
         [DllImport("USB3102.DLL")]
-        public static extern bool USB3102_DEV_SetUserPID(IntPtr hDevice, uint pUserPID);
+        public static extern bool USB3102_DEV_SetUserPID(IntPtr hDevice, uint nUserPID);
 
         //功能：获取设备的工作模式
         [DllImport("USB3102.DLL")]
@@ -102,7 +102,7 @@ namespace Sys {
 
         //功能：获取设备5V供电电源的开闭状态，以及是否曾经过载
         [DllImport("USB3102.DLL")]
-        public static extern bool USB3102_DEV_GetPower5VState(IntPtr hDevice, ref bool bEnable, ref bool pOverload);
+        public static extern bool USB3102_DEV_GetPower5VState(IntPtr hDevice, ref bool pEnable, ref bool pOverload);
 
         //功能：创建文件（磁盘存储）
         [DllImport("USB3102.DLL")]
@@ -118,7 +118,7 @@ namespace Sys {
 
         //功能：获取文件的大小
         [DllImport("USB3102.DLL")]
-        public static extern UInt64 USB3102_FILE_GetLength(IntPtr hDevice);
+        public static extern UInt64 USB3102_FILE_GetLength(IntPtr hFile);
 
         //功能：重新设定文件的存取偏移
         [DllImport("USB3102.DLL")]
