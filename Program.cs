@@ -18,7 +18,7 @@ namespace Sys
         /// <summary>
         /// Indexed by channel number, so it has one range info entry for each possible AI channel.
         /// </summary>
-        public static USB3102.USB3102_AI_VOLT_RANGE_INFO[] RangeInfo = new USB3102.USB3102_AI_VOLT_RANGE_INFO[Sys.USB3102.USB3102_AI_MAX_CHANNELS];
+        public static USB3102.USB3102_AI_VOLT_RANGE_INFO[] RangeInfo = new USB3102.USB3102_AI_VOLT_RANGE_INFO[USB3102.USB3102_AI_MAX_CHANNELS];
 
         /// <summary>
         /// _kbhit polls without blocking, and _getch then takes the key so it is not seen again.
