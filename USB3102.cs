@@ -11,10 +11,10 @@ namespace Sys
     public class USB3102
     {
         /* Expendability */
-        public const Int32 USB3102_AI_MAX_CHANNELS = 16;
         /// <summary>
         /// Bounds the AI channel index and matches the sixteen CHParam fields in USB3102_AI_PARAM.
         /// </summary>
+        public const Int32 USB3102_AI_MAX_CHANNELS = 16;
         public const Int32 USB3102_AO_MAX_CHANNELS = 2;
         /// <summary>
         /// Port 0 carries 8 lines and port 1 carries 4, so line indexes valid on port 0 can be out
@@ -25,11 +25,11 @@ namespace Sys
         public const Int32 USB3102_DIO_PORT1_MAX_LINES = 4;
 
         /* AI_SAMPLE_RANGE */
-        public const Int32 USB3102_AI_SAMPRANGE_N10_P10V = 0;
         /// <summary>
         /// Codes are positional indexes passed as nSampleRange, not voltages; 0 is the widest span,
         /// plus or minus 10 V.
         /// </summary>
+        public const Int32 USB3102_AI_SAMPRANGE_N10_P10V = 0;
         public const Int32 USB3102_AI_SAMPRANGE_N5_P5V = 1;
         public const Int32 USB3102_AI_SAMPRANGE_N2_P2V = 2;
         public const Int32 USB3102_AI_SAMPRANGE_N1_P1V = 3;
