@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Sys.Tests
 {
-    /// <summary>J2: device handling through the bindings, on the stand-in's one default device.</summary>
+    /// <summary>Device handling through the bindings, on the stand-in's one default device.</summary>
     public class DeviceTests
     {
         [Fact]
@@ -37,7 +37,7 @@ namespace Sys.Tests
         }
     }
 
-    /// <summary>J3: analog input through the bindings.</summary>
+    /// <summary>Analog input through the bindings.</summary>
     public class AnalogInputTests
     {
         [Fact]
@@ -86,7 +86,7 @@ namespace Sys.Tests
         }
     }
 
-    /// <summary>J4: analog output, read back and seen by analog input.</summary>
+    /// <summary>Analog output, read back and seen by analog input.</summary>
     public class AnalogOutputTests
     {
         [Fact]
@@ -121,7 +121,7 @@ namespace Sys.Tests
         }
     }
 
-    /// <summary>J5 and J6: counters and digital I/O on port 0 and port 1.</summary>
+    /// <summary>Counters and digital I/O on port 0 and port 1.</summary>
     public class CounterAndDigitalTests
     {
         static USB3102.USB3102_DIO_PARAM AllOutputs()
@@ -184,7 +184,7 @@ namespace Sys.Tests
         }
     }
 
-    /// <summary>J7 and J8: disk files and helpers of USB3102RSV.</summary>
+    /// <summary>Disk files and helpers of USB3102RSV.</summary>
     public class FileAndHelperTests
     {
         [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Sys.Tests
 {
-    /// <summary>J1: the sampling routine, started as the built program.</summary>
+    /// <summary>The sampling routine, started as the built program.</summary>
     public class ProgramTests
     {
         static Process Start(string strName, string strValue)
